@@ -55,9 +55,12 @@ namespace GalbeRa
             _socket.Options.KeepAliveInterval = TimeSpan.FromSeconds(15);
         }
 
-        internal Task ConnectAsync(CancellationToken token)
+        internal async Task ConnectAsync(CancellationToken token)
         {
-            return _socket.ConnectAsync(_endpoint, token);
+            await _socket.ConnectAsync(_endpoint, token);
+            // The browser reports JavaScript dialogs, which TryDismissDialogAsync answers, only
+            // while the Page domain is enabled.
+            await SendCommandAsync("Page.enable", null, token);
         }
 
         internal async Task NavigateAsync(string url, CancellationToken token)
