@@ -4,7 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 namespace GalbeRa.Tests
@@ -36,6 +38,38 @@ namespace GalbeRa.Tests
                 Assert.EndsWith("open-complete", File.ReadAllLines(log).Last());
                 string targets = new WebClient { Proxy = null }.DownloadString("http://127.0.0.1:18771/json/list");
                 Assert.Contains("/myroom/chat/new_chat.html?tid=" + purchase.TradeId, targets);
+            }
+            finally
+            {
+                CloseBrowser(ItemManiaChatLauncher.GetDebugPort(StubServer.CredentialAccountIndex));
+            }
+        }
+
+        [Fact]
+        public void AccountDialogLinksTheIdAndSignsInFromTheServerCredential()
+        {
+            string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            Assert.True(File.Exists(Path.Combine(local, "Google", "Chrome", "Application", "chrome.exe")), "Run the tests through stubs/run.");
+            string log = Path.Combine(local, "GalbeRa", "itemmania-chat-flow.log");
+            File.Delete(log);
+            File.Delete(Path.Combine(local, "GalbeRa", "itemmania-account-mappings.txt"));
+            try
+            {
+                using (var window = new WindowThread(() => new ItemManiaAccountConnectionDialog(
+                    ItemManiaAccountMappingStore.LoadAll(), StubServer.SignIn(), CancellationToken.None)))
+                {
+                    window.Invoke(() =>
+                    {
+                        window.Find<TextBox>(item => item.Visible && item.MaxLength == 32).Text = StubServer.CredentialId;
+                        window.Find<Button>(item => item.Text == "서버 정보로 자동 로그인 확인").PerformClick();
+                        return 0;
+                    });
+                    window.WaitFor(() => File.Exists(log) && Regex.IsMatch(File.ReadAllText(log), "open-(complete|error|timeout)"), 60);
+                }
+                Assert.EndsWith("open-complete", File.ReadAllLines(log).Last());
+                Assert.Equal(StubServer.CredentialId, ItemManiaAccountMappingStore.LoadAll()[StubServer.CredentialAccountIndex]);
+                string targets = new WebClient { Proxy = null }.DownloadString("http://127.0.0.1:18771/json/list");
+                Assert.Contains("/myroom/chat/list.html", targets);
             }
             finally
             {
