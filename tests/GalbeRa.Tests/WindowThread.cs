@@ -9,8 +9,8 @@ namespace GalbeRa.Tests
 {
     /// <summary>
     /// Shows a window on the one message-loop thread of the test run, as Application.Run does in
-    /// the program, so its awaits come back to that thread. Mono's WinForms posts every await to
-    /// the first loop it saw, so all windows share one.
+    /// the program, so its awaits come back to that thread. Under Mono the awaits of a window on
+    /// a second loop thread never came back, so all windows share one.
     /// </summary>
     internal sealed class WindowThread : IDisposable
     {
