@@ -251,8 +251,7 @@ namespace GalbeRa {
                 _statusLabel.Text = "마지막 확인: " + DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
             } catch (Exception exception) {
                 if (token.IsCancellationRequested) return;
-                NotificationAuthException authException = exception as NotificationAuthException;
-                if (authException != null && authException.ClearStoredSession) {
+                if (ClearsStoredSession(exception)) {
                     SignOut(exception.Message);
                 } else {
                     _statusLabel.Text = exception.Message;
@@ -272,8 +271,7 @@ namespace GalbeRa {
                 _signInStatus.Text = "";
                 await StartSessionAsync(session).ConfigureAwait(true);
             } catch (Exception exception) {
-                NotificationAuthException authException = exception as NotificationAuthException;
-                if (authException != null && authException.ClearStoredSession) NotificationSessionStore.Delete();
+                if (ClearsStoredSession(exception)) NotificationSessionStore.Delete();
                 _signInStatus.Text = exception.Message;
             } finally {
                 _signInButton.Enabled = true;
@@ -292,15 +290,18 @@ namespace GalbeRa {
                 _signInStatus.Text = "";
                 await StartSessionAsync(session).ConfigureAwait(true);
             } catch (Exception exception) {
-                NotificationAuthException authException = exception as NotificationAuthException;
-                if (exception is CryptographicException || exception is InvalidDataException
-                    || (authException != null && authException.ClearStoredSession)) {
+                if (exception is CryptographicException || exception is InvalidDataException || ClearsStoredSession(exception)) {
                     NotificationSessionStore.Delete();
                 }
                 _signInStatus.Text = exception.Message;
             } finally {
                 _signInButton.Enabled = true;
             }
+        }
+
+        private static bool ClearsStoredSession(Exception exception) {
+            NotificationAuthException authException = exception as NotificationAuthException;
+            return authException != null && authException.ClearStoredSession;
         }
 
         private void SignOut(string message) {
