@@ -27,10 +27,10 @@ namespace GalbeRa
 
         /// <summary>
         /// Lines that are unreadable, out of range or carry an empty or over-32-character ID are
-        /// skipped, and any I/O or Base64 failure yields whatever was parsed so far, so callers
-        /// always get a dictionary, possibly empty.
+        /// skipped. A failed read yields an empty dictionary, so callers always get one, unless
+        /// throwOnReadError is set: Save sets it, so it never rewrites the file from a failed read.
         /// </summary>
-        internal static Dictionary<int, string> LoadAll()
+        internal static Dictionary<int, string> LoadAll(bool throwOnReadError = false)
         {
             lock (SyncRoot)
             {
@@ -48,11 +48,19 @@ namespace GalbeRa
                         // NumberStyles.None rejects signs, spaces and thousands separators, so
                         // only plain digits such as "07" are accepted as an index.
                         if (parts.Length != 2 || !int.TryParse(parts[0], NumberStyles.None, CultureInfo.InvariantCulture, out index) || !NotifierAccountLimits.IsValid(index)) continue;
-                        string identifier = Encoding.UTF8.GetString(Convert.FromBase64String(parts[1])).Trim();
+                        string identifier;
+                        try
+                        {
+                            identifier = Encoding.UTF8.GetString(Convert.FromBase64String(parts[1])).Trim();
+                        }
+                        catch (FormatException)
+                        {
+                            continue;
+                        }
                         if (identifier.Length > 0 && identifier.Length <= 32) result[index] = identifier;
                     }
                 }
-                catch { }
+                catch (Exception) when (!throwOnReadError) { }
                 return result;
             }
         }
@@ -67,7 +75,7 @@ namespace GalbeRa
             lock (SyncRoot)
             {
                 // Nested lock on the same object is allowed because C# monitors are reentrant.
-                Dictionary<int, string> mappings = LoadAll();
+                Dictionary<int, string> mappings = LoadAll(true);
                 string current;
                 // An unchanged ID returns without touching the disk.
                 if (mappings.TryGetValue(accountIndex, out current) && string.Equals(current, normalized, StringComparison.Ordinal)) return;

@@ -216,13 +216,16 @@ namespace GalbeRa.Tests
         public void AccountIdentifierFallsBackToTheLearnedMapping()
         {
             string mappingFile = Path.Combine(DataFolder, "itemmania-account-mappings.txt");
-            File.Delete(mappingFile);
+            // An unreadable line is skipped: the lines after it are read, and a save keeps them.
+            Directory.CreateDirectory(DataFolder);
+            File.WriteAllLines(mappingFile, new[] { "3|not base64!", "7|a2VwdC1pZA==" });
             ItemManiaAccountMappingStore.Save(5, "mapped-id");
             try
             {
                 Assert.Equal("own-id", NotifierMainForm.ExtractAccountIdentifier(new ProductNotificationEvent { AccountIndex = 5, MarketplaceAccountId = " own-id " }));
                 Assert.Equal("mapped-id", NotifierMainForm.ExtractAccountIdentifier(new ProductNotificationEvent { AccountIndex = 5 }));
                 Assert.Equal("", NotifierMainForm.ExtractAccountIdentifier(new ProductNotificationEvent { AccountIndex = 6 }));
+                Assert.Equal("kept-id", NotifierMainForm.ExtractAccountIdentifier(new ProductNotificationEvent { AccountIndex = 7 }));
             }
             finally
             {
