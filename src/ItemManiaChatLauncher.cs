@@ -349,7 +349,7 @@ namespace GalbeRa
                     " --user-data-dir=\"" + profileFolder + "\" --disable-sync --disable-save-password-bubble --disable-features=PasswordManagerOnboarding,PasswordLeakDetection --no-first-run --no-default-browser-check \"" + startUrl + "\"";
                 startInfo.UseShellExecute = false;
                 startInfo.CreateNoWindow = true;
-                Process.Start(startInfo);
+                Process.Start(startInfo)?.Dispose();
                 LogFlow("browser-started");
 
                 // A single 45 second budget covers finding the target, connecting and the whole
@@ -432,7 +432,9 @@ namespace GalbeRa
                 if (!string.Equals(submitResult, "submitted", StringComparison.Ordinal)) throw new InvalidOperationException("아이템매니아 로그인 입력란을 찾지 못했습니다.");
 
                 // Polls every 350 ms for up to 35 seconds. A dialog appearing means the site
-                // rejected the sign-in, and finding a logout control means success.
+                // rejected the sign-in, and finding a logout control means success. As in
+                // WaitForConditionAsync, an evaluation error while the page navigates after the
+                // submit is swallowed and the next poll retries.
                 DateTime loginDeadline = DateTime.UtcNow.AddSeconds(35);
                 while (DateTime.UtcNow < loginDeadline)
                 {
@@ -440,10 +442,20 @@ namespace GalbeRa
                     await Task.Delay(350, token);
                     if (await client.TryDismissDialogAsync(token))
                         throw new InvalidOperationException("아이템매니아 로그인 경고가 발생했습니다. 저장한 아이디와 비밀번호를 확인해 주세요.");
-                    if (await client.EvaluateBooleanAsync(AuthenticatedCondition, token))
+                    try
                     {
-                        authenticated = true;
-                        break;
+                        if (await client.EvaluateBooleanAsync(AuthenticatedCondition, token))
+                        {
+                            authenticated = true;
+                            break;
+                        }
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        throw;
+                    }
+                    catch
+                    {
                     }
                 }
 
