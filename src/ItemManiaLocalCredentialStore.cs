@@ -141,7 +141,7 @@ namespace GalbeRa
             _accountBox.SetBounds(24, 143, 150, 34); _accountBox.DropDownStyle = ComboBoxStyle.DropDownList; _accountBox.BackColor = Color.FromArgb(17,27,43); _accountBox.ForeColor = ForeColor;
             // The 100 entries make the list position equal the 0-based account index used by the
             // stores, while labels display index + 1.
-            for (int index = 0; index < 100; index++) _accountBox.Items.Add("계정 " + (index + 1).ToString());
+            for (int index = 0; index < NotifierAccountLimits.MaximumAccountCount; index++) _accountBox.Items.Add("계정 " + (index + 1).ToString());
             _accountBox.SelectedIndexChanged += delegate { LoadSelectedAccount(); };
             Controls.Add(_accountBox);
 
@@ -236,7 +236,7 @@ namespace GalbeRa
             Controls.Add(help);
             Controls.Add(MakeLabel("계정 번호", 24, 112, 9, true, ForeColor));
             _accountBox.SetBounds(24, 136, 150, 34); _accountBox.DropDownStyle = ComboBoxStyle.DropDownList; _accountBox.BackColor = Color.FromArgb(17,27,43); _accountBox.ForeColor = ForeColor;
-            for (int index = 0; index < 100; index++) _accountBox.Items.Add("계정 " + (index + 1).ToString());
+            for (int index = 0; index < NotifierAccountLimits.MaximumAccountCount; index++) _accountBox.Items.Add("계정 " + (index + 1).ToString());
             _accountBox.SelectedIndexChanged += delegate { LoadSelectedAccount(); };
             Controls.Add(_accountBox);
 
